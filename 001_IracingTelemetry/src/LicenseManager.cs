@@ -6,6 +6,8 @@ using Microsoft.Win32;
 
 namespace IracingTelemetry;
 
+public enum LicenseStatus { NeedsActivation, Active, Expired }
+
 /// <summary>
 /// Контроль срока действия по коду доступа.
 /// Пользователь вводит код один раз; дальше программа каждый запуск сама проверяет,

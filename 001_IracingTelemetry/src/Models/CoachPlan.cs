@@ -16,6 +16,9 @@ public sealed class ForceNode
     public ForceNode(float t, float v) { T = t; V = v; }
 }
 
+/// <summary>Вид пометки тренера.</summary>
+public enum CoachAnnKind { Brake, Coast, Throttle, Segment }
+
 public sealed class CoachAnnotation
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N")[..8];

@@ -366,6 +366,9 @@ public sealed class ApiClient
         catch { return $"Ошибка сервера ({(int)r.StatusCode})."; }
     }
 
+    public enum SessionState { Ok, Unauthorized, NetworkError }
+    public sealed record LeaderRow(string lapId, string name, double lapTime, DateTime recordedAt);
+    public sealed record BestLapMeta(string id, string name, double lapTime);
     private sealed record TokenDto(string accessToken, string refreshToken, DateTime accessExpiresUtc);
     public sealed record MeDto(string id, string email, string displayName, bool sharePublic);
     private sealed record ErrorDto(string error);

@@ -8,6 +8,9 @@ namespace IracingTelemetry.Services;
 /// </summary>
 public readonly record struct HistogramBucket(double FromDelta, double ToDelta, int Count);
 
+/// <summary>Итог сессии в таблице «Сессии».</summary>
+public enum SessionResultKind { None, Record, Progress, Invalid }
+
 /// <summary>Строка списка сессий: таблица «Сессии» страницы «Гараж».</summary>
 public sealed record SessionRow(
     DateTime When, string Track, string Car,
