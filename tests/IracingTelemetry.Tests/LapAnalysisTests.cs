@@ -66,7 +66,7 @@ public class LapAnalysisTests
         Assert.True(r.InBrakingZone(0.22f));
         Assert.False(r.InBrakingZone(0.5f));
         var next = r.NextBrakingPoint(0.9f)!.Value;
-        Assert.Equal(0.3 * r.TrackLength, next.metersAway, 10.0);
+        Assert.Equal(0.3 * r.TrackLength, next.Distance, 10.0);
         Assert.Null(BrakingReference.Build(TestSupport.Lap(100)).NextBrakingPoint(0.5f));
     }
 

@@ -77,7 +77,7 @@ public sealed class BrakingReference
     }
 
     /// <summary>Distance (in meters, measured from current position) to the next braking point.</summary>
-    public (BrakingZone zone, float metersAway)? NextBrakingPoint(float lapDistPct)
+    public (BrakingZone Zone, float Distance)? NextBrakingPoint(float lapDistPct)
     {
         // With no zones there is no next point, so callers get null rather than a zone.
         if (Zones.Count == 0) return null;
@@ -96,5 +96,5 @@ public sealed class BrakingReference
     }
 
     public float? MetersToNextBrakingPoint(float lapDistPct) =>
-        NextBrakingPoint(lapDistPct) is { } r ? r.metersAway : null;
+        NextBrakingPoint(lapDistPct) is { } r ? r.Distance : null;
 }

@@ -124,6 +124,34 @@ public sealed class PedalTrace : FrameworkElement
         return g;
     }
 
+    /// <summary>
+    /// Рисует последние сэмплы, сколько влезает по ширине: сетку, заливку газа и тормоза,
+    /// эталонные линии, живые линии, TCS поверх газа и ABS поверх тормоза.
+    /// </summary>
+    protected override void OnRender(DrawingContext dc)
+    {
+        double w = ActualWidth, h = ActualHeight;
+        if (w < 2 || h < 2) return;
+        for (int k = 1; k < 4; k++)
+        {
+            double y = Yof(k / 4f, h);
+            dc.DrawLine(GridPen, new Point(0, y), new Point(w, y));
+        }
+
+        int visible = Math.Min(_count, (int)(w / PxPerSample) + 1);
+        if (visible < 2) return;
+        int start = (_head - visible + Capacity) % Capacity;
+
+        dc.DrawGeometry(ThrottleFill, null, BuildArea(_throttle, start, visible, w, h));
+        dc.DrawGeometry(BrakeFill, null, BuildArea(_brake, start, visible, w, h));
+        dc.DrawGeometry(null, RefThrottlePen, BuildTrace(_refThrottle, start, visible, w, h));
+        dc.DrawGeometry(null, RefBrakePen, BuildTrace(_refBrake, start, visible, w, h));
+        dc.DrawGeometry(null, ThrottlePen, BuildTrace(_throttle, start, visible, w, h));
+        dc.DrawGeometry(null, BrakePen, BuildTrace(_brake, start, visible, w, h));
+        DrawFlagged(dc, _throttle, _tcs, start, visible, w, h, TcsPen);
+        DrawFlagged(dc, _brake, _abs, start, visible, w, h, AbsPen);
+    }
+
     private void DrawFlagged(DrawingContext dc, float[] channel, bool[] flag, int start, int visible, double w, double h, Pen pen)
     {
         var g = new StreamGeometry();
