@@ -49,6 +49,15 @@ namespace IracingTelemetry
             // main window exists. Shutdown must therefore be called manually on every exit path.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
+            // лицензия: без действующего доступа — окно промокода; отмена закрывает программу
+            var license = new LicenseManager();
+            if (license.Check() != LicenseStatus.Active && new LoginWindow(license).ShowDialog() != true)
+            {
+                Log.Info("Доступ не активирован — выход.");
+                Shutdown();
+                return;
+            }
+
             _accountStore = new AccountStore();
             _api = new ApiClient(_accountStore);
 
