@@ -237,8 +237,8 @@ public partial class CoachWindow : Window
             k = "plan",
             items = LiveMap.Annotations.Select(a => new
             {
-                id = a.Id, kind = (int)a.Kind, start = a.StartPct, end = a.EndPct,
-                force = a.Force.Select(n => new { t = n.T, v = n.V }), note = a.Note
+                id = a.Id, kind = (int)a.Kind, s = a.StartPct, e = a.EndPct,
+                f = a.Force.Select(n => new { t = n.T, v = n.V }), note = a.Note
             })
         });
         // A failed send is ignored; the next change sends the full plan again.

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using IracingTelemetry.Models;
 using IracingTelemetry.Overlay;
@@ -10,19 +9,10 @@ namespace IracingTelemetry.Tests;
 /// <summary>Не-WPF часть оверлея: страница для OBS и настройки с раскладкой виджетов.</summary>
 public class OverlayTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task StreamServer_ServesPushedValuesAndPage_StopFreesPort()
     {
-        int port = FreePort();
+        int port = TestSupport.FreePort();
         using var http = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
         using (var server = new StreamOverlayServer())
         {

@@ -210,10 +210,10 @@ public partial class CoachView : UserControl
 
         var json = JsonSerializer.SerializeToUtf8Bytes(new
         {
-            p = s.LapDistPct,
+            t = s.LapDistPct,
             th = s.Throttle,
             br = s.Brake,
-            gr = s.Gear,
+            g = s.Gear,
             sp = s.Speed,
             rpm = s.Rpm,
             st = s.SteeringAngle,
@@ -221,7 +221,7 @@ public partial class CoachView : UserControl
             vx = s.VelocityX,
             vy = s.VelocityY,
             yaw = s.Yaw,
-            st_ = s.SessionTime,
+            ts = s.SessionTime,
             ff = 0f,
         });
         try { await ws.SendAsync(json, WebSocketMessageType.Text, true, CancellationToken.None); }

@@ -12,7 +12,7 @@ namespace IracingTelemetry.Services;
 /// </summary>
 public sealed class ApiClient
 {
-    // Delta-бэкенд.
+    // Delta-бэкенд; адрес можно переопределить переменной окружения DELTA_API_URL.
     private const string BaseUrl = "https://delta.example";
     /// <summary>
     /// Case-insensitive matching lets the camelCase server JSON bind to the DTO records;
@@ -27,7 +27,7 @@ public sealed class ApiClient
     /// </summary>
     private readonly HttpClient _http = new()
     {
-        BaseAddress = new Uri(BaseUrl),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("DELTA_API_URL") ?? BaseUrl),
         Timeout = TimeSpan.FromSeconds(30),
     };
     private readonly AccountStore _account;
@@ -271,9 +271,10 @@ public sealed class ApiClient
         resp?.Dispose();
         var ws = new ClientWebSocket();
         ws.Options.SetRequestHeader("Authorization", "Bearer " + _account.AccessToken);
-        // Only the host of BaseUrl is kept; the scheme becomes wss and any port or path prefix in
-        // BaseUrl is dropped.
-        var uri = new Uri("wss://" + new Uri(BaseUrl).Host + path);
+        // Host and port of the API address are kept; http maps to ws and https to wss, and the path
+        // replaces any path of the address.
+        var api = _http.BaseAddress!;
+        var uri = new UriBuilder(api) { Scheme = api.Scheme == Uri.UriSchemeHttps ? "wss" : "ws", Path = path }.Uri;
         await ws.ConnectAsync(uri, ct);
         return ws;
     }
