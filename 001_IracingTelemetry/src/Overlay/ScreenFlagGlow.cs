@@ -27,15 +27,8 @@ public sealed class ScreenFlagGlow : Window
 
     public ScreenFlagGlow()
     {
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
-        ResizeMode = ResizeMode.NoResize;
+        WidgetWindow.SetOverlayStyle(this);
         IsHitTestVisible = false;
-        WindowStartupLocation = WindowStartupLocation.Manual;
         Left = 0;
         Top = 0;
         Width = SystemParameters.PrimaryScreenWidth;

@@ -35,15 +35,8 @@ public abstract class WidgetWindow : Window
 
     protected WidgetWindow()
     {
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        Topmost = true;
-        ShowInTaskbar = false;
-        ShowActivated = false;
-        ResizeMode = ResizeMode.NoResize;
+        SetOverlayStyle(this);
         SizeToContent = SizeToContent.WidthAndHeight;
-        WindowStartupLocation = WindowStartupLocation.Manual;
         MouseLeftButtonDown += (_, e) =>
         {
             if (IsEditMode && e.ButtonState == MouseButtonState.Pressed) DragMove();
@@ -82,6 +75,19 @@ public abstract class WidgetWindow : Window
 
     /// <summary>Показывает/прячет содержимое, не закрывая окно.</summary>
     public void SetContentVisible(bool visible) => Opacity = visible ? 1 : 0;
+
+    /// <summary>Окно оверлея: без рамки, прозрачное, поверх всех, без панели задач и без активации.</summary>
+    internal static void SetOverlayStyle(Window window)
+    {
+        window.WindowStyle = WindowStyle.None;
+        window.AllowsTransparency = true;
+        window.Background = Brushes.Transparent;
+        window.Topmost = true;
+        window.ShowInTaskbar = false;
+        window.ShowActivated = false;
+        window.ResizeMode = ResizeMode.NoResize;
+        window.WindowStartupLocation = WindowStartupLocation.Manual;
+    }
 
     // ---------- Win32: клики насквозь ----------
 
