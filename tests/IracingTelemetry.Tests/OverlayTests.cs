@@ -37,6 +37,22 @@ public class OverlayTests
     }
 
     [Fact]
+    public void ViewModel_DeltaAndLapTimeTexts()
+    {
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+        var vm = new OverlayViewModel();
+        var changed = new List<string?>();
+        vm.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        vm.Update(new TelemetrySample { LapCurrentLapTime = 83.25f }, 0.234);
+        Assert.Equal(("+0.23", "1:23.250"), (vm.DeltaText, vm.LapTimeText));
+        vm.Update(new TelemetrySample(), -0.1);
+        Assert.Equal("-0.10", vm.DeltaText);
+        vm.Update(new TelemetrySample(), null);
+        Assert.Equal("--.--", vm.DeltaText);
+        Assert.Contains(nameof(OverlayViewModel.LapTimeText), changed);
+    }
+
+    [Fact]
     public void Settings_SaveLoadLayout_BrokenFileGivesDefaults()
     {
         var s = OverlaySettings.Load();

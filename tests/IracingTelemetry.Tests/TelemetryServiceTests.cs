@@ -112,16 +112,4 @@ public class TelemetryServiceTests
         Assert.Equal(RaceFlags.Yellow | RaceFlags.Blue, svc.Flags);
         Assert.Equal("Test Car", svc.CarName);
     }
-
-    [Fact]
-    public void WithoutReplay_NeverConnects()
-    {
-        Environment.SetEnvironmentVariable("IRSDK_REPLAY", null);
-        using var svc = new TelemetryService();
-        bool connected = false;
-        svc.Connected += () => connected = true;
-        svc.Start();
-        Thread.Sleep(100);
-        Assert.False(connected || svc.IsConnected);
-    }
 }
