@@ -112,7 +112,8 @@ public partial class MainWindow : Window
             trackCar = _track.Length > 0 ? _store.LoadLaps(_track, _car) : new List<LapData>();
         }
         _garage.Load(trackCar, all, display, _car);
-        Analysis.SetLaps(DemoDataCheck.IsChecked == true ? all : null);
+        // анализу — те же круги, без второго чтения архива (сам он берёт 200 последних)
+        Analysis.SetLaps(DemoDataCheck.IsChecked == true ? all : all.Take(200).ToList());
         Analysis.Refresh();
         Corners.SetModel(TrackModel.Build(trackCar));
         _ = LoadLeaderboard();
