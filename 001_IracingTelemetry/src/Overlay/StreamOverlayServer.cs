@@ -79,7 +79,7 @@ public sealed class StreamOverlayServer : IDisposable
 <html lang="ru"><head><meta charset="utf-8"><title>IracingTelemetry</title>
 <style>
 body{margin:0;background:transparent;font-family:Segoe UI,sans-serif;color:#E6E9EE}
-.p{display:inline-flex;gap:14px;align-items:center;background:#B40B0D10;border:1px solid #2A3038;border-radius:8px;padding:8px 12px}
+.p{display:inline-flex;gap:14px;align-items:center;background:#0B0D10B4;border:1px solid #2A3038;border-radius:8px;padding:8px 12px}
 .big{font-size:34px;font-weight:700}.m{color:#8A93A0;font-size:13px}
 .bar{width:14px;height:60px;background:#171B21;display:flex;align-items:flex-end}
 .bar i{display:block;width:100%}#th i{background:#35D17E}#br i{background:#E64650}
