@@ -19,6 +19,7 @@ public partial class CoachWindow : Window
     private readonly bool _demo;
     private ClientWebSocket? _watchWs;
     private CancellationTokenSource? _watchCts;
+    private readonly SemaphoreSlim _sendLock = new(1, 1);   // одна отправка плана за раз
     private DispatcherTimer? _demoTimer;
     private DemoStudent? _demoStudent;
     private readonly List<LapRow> _laps = new();
@@ -116,20 +117,24 @@ public partial class CoachWindow : Window
         var ws = _watchWs;
         if (ws is null) return;
         var buf = new byte[8192];
+        using var msg = new System.IO.MemoryStream();
         try
         {
             while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
             {
-                // One ReceiveAsync result is parsed as a whole message; EndOfMessage is not
-                // checked, so a message bigger than the 8192-byte buffer arrives in pieces that
-                // fail to parse and are dropped.
+                // Pieces are gathered until EndOfMessage, so a message bigger than the 8192-byte
+                // buffer or split across several receives is parsed whole.
                 var res = await ws.ReceiveAsync(new ArraySegment<byte>(buf), ct);
                 if (res.MessageType == WebSocketMessageType.Close) break;
-                if (res.Count == 0) continue;
-                ApplyMessage(buf, res.Count);
+                msg.Write(buf, 0, res.Count);
+                if (!res.EndOfMessage) continue;
+                if (msg.Length > 0) ApplyMessage(msg.GetBuffer(), (int)msg.Length);
+                msg.SetLength(0);
             }
         }
         catch { /* соединение оборвано */ }
+        // The connection is over: the socket is released here, whatever ended it.
+        ws.Dispose();
         // Runs both after a normal close and after any error or cancellation, so the status always
         // ends on the closed message.
         await Dispatcher.InvokeAsync(() => Status.Text = "Соединение закрыто (ученик выключил эфир или доступ отозван).");
@@ -241,9 +246,12 @@ public partial class CoachWindow : Window
                 f = a.Force.Select(n => new { t = n.T, v = n.V }), note = a.Note
             })
         });
-        // A failed send is ignored; the next change sends the full plan again.
+        // Sends go out one at a time in call order, so the last change is the last plan sent. A
+        // failed send is ignored; the next change sends the full plan again.
+        await _sendLock.WaitAsync();
         try { await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None); }
         catch { }
+        finally { _sendLock.Release(); }
     }
 
     // ---------- Панель свойств выбранного участка ----------
@@ -342,7 +350,8 @@ public partial class CoachWindow : Window
         if (name.Length == 0) { Status.Text = "Введи название шаблона."; return; }
         // An empty plan is never saved as a template.
         if (LiveMap.Annotations.Count == 0) { Status.Text = "Нет пометок для сохранения."; return; }
-        CoachTemplateStore.Save(_trackName, name, LiveMap.Annotations);
+        try { CoachTemplateStore.Save(_trackName, name, LiveMap.Annotations); }
+        catch (Exception ex) { Status.Text = "Не удалось сохранить шаблон: " + ex.Message; return; }
         RefreshTemplates();
         Status.Text = $"Шаблон «{name}» сохранён для «{_trackName}».";
     }
@@ -365,6 +374,7 @@ public partial class CoachWindow : Window
         if (_demoTimer is not null) { _demoTimer.Stop(); _demoTimer = null; }
         _demoStudent = null;
         try { _watchCts?.Cancel(); } catch { }
+        _watchCts?.Dispose();
         // The close handshake is started but not awaited, since the window is already closing.
         try { if (_watchWs?.State == WebSocketState.Open) _watchWs.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None); } catch { }
     }

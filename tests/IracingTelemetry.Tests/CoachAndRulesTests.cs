@@ -41,6 +41,16 @@ public class CoachAndRulesTests
         Assert.Single(Assert.Single(CoachTemplateStore.ForTrack("monza")).Items);
         SimContext.Set(SimId.IRacing);
         Assert.Equal(2, Assert.Single(CoachTemplateStore.ForTrack("monza")).Items.Count);
+
+        // Битый файл сохранение не затирает, а ошибка записи доходит до вызывающего.
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "IracingTelemetry", "coach-templates.json");
+        File.WriteAllText(path, "[{broken");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => CoachTemplateStore.Save("spa", "T1", items));
+        Assert.Equal("[{broken", File.ReadAllText(path));
+        File.Delete(path);
+        Directory.CreateDirectory(path);
+        Assert.ThrowsAny<UnauthorizedAccessException>(() => CoachTemplateStore.Save("spa", "T1", items));
+        Directory.Delete(path);
     }
 
     [Fact]

@@ -19,7 +19,7 @@ public class LmuTelemetrySourceTests
                 Vehicles = new object[]
                 {
                     new { ID = 7, DriverName = "Other", VehicleName = "Ferrari 499P", VehicleClass = "Hypercar", LapDist = 13000.0, EstimatedLapTime = 210.0, Place = 2 },
-                    new { ID = 5, DriverName = "Me", VehicleName = "Porsche 963", VehicleClass = "Hypercar", LapDist = 6813.0, EstimatedLapTime = 210.0, IsPlayer = 1, Place = 1, Flag = 1 },
+                    new { ID = 5, DriverName = "Me", VehicleName = "Porsche 963", VehicleClass = "Hypercar", LapDist = 6813.0, EstimatedLapTime = 210.0, IsPlayer = 1, Place = 1, Flag = 6 },
                 },
             };
             var telemetry = new

@@ -108,7 +108,7 @@ public sealed class CoachLiveMap : FrameworkElement
         // Ghost lists are replaced rather than cleared because FreezeLap hands its own lists to
         // these fields.
         _cur.Clear(); _curBrake.Clear(); _ref = new(); _brakePts = new(); Annotations.Clear(); Select(null);
-        _lastPct = -1; _lastTs = -1; _p = new(0, 0); _braking = false; _livePct = -1;
+        _lastPct = -1; _lastTs = -1; _p = new(0, 0); _braking = false; _livePct = -1; _lastClickPct = -1;
         _zoom = 1; _panX = _panY = 0;
         InvalidateVisual();
     }
@@ -256,7 +256,9 @@ public sealed class CoachLiveMap : FrameworkElement
             CoachAnnKind.Throttle => (ThrC, ThrB),
             _ => (SegC, Frozen(SegC)),
         };
-        var pts = Path.Where(x => InZone(x.Pct, a)).Select(x => ToScreen(x.P)).ToList();
+        // A zone over start/finish is ordered from its start, so its two ends join at the line.
+        var pts = Path.Where(x => InZone(x.Pct, a)).OrderBy(x => x.Pct < a.StartPct ? x.Pct + 1 : x.Pct)
+            .Select(x => ToScreen(x.P)).ToList();
         if (sel)
         {
             var halo = new Pen(new SolidColorBrush(Color.FromArgb(128, SelC.R, SelC.G, SelC.B)), 16) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };

@@ -234,16 +234,19 @@ public partial class CoachView : UserControl
         var ws = _streamWs;
         if (ws is null) return;
         var buf = new byte[8 * 1024];
+        using var msg = new System.IO.MemoryStream();
         try
         {
-            // The buffer is 8 KB and only the received chunk is parsed, so a plan frame split
-            // across several receives fails to parse and is dropped by the catch in
-            // ApplyPlanFromCoach.
+            // Chunks are gathered until EndOfMessage, so a plan frame bigger than the 8 KB buffer
+            // or split across several receives is parsed whole.
             while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
             {
                 var r = await ws.ReceiveAsync(buf, ct);
                 if (r.MessageType == WebSocketMessageType.Close) break;
-                if (r.Count > 0) ApplyPlanFromCoach(buf, r.Count);
+                msg.Write(buf, 0, r.Count);
+                if (!r.EndOfMessage) continue;
+                if (msg.Length > 0) ApplyPlanFromCoach(msg.GetBuffer(), (int)msg.Length);
+                msg.SetLength(0);
             }
         }
         catch { /* обрыв/отмена — штатно */ }

@@ -29,27 +29,23 @@ public static class CoachTemplateStore
 
     private static readonly JsonSerializerOptions Opt = new() { WriteIndented = true };
 
-    private static List<CoachTemplate> LoadAll()
+    private static List<CoachTemplate> LoadAll(bool strict = false)
     {
-        // A missing, unreadable or malformed file yields an empty list, so a later Save rewrites
-        // the file with only what loads plus the new entry.
+        // A missing file yields an empty list. An unreadable or malformed one does too for
+        // listing, but with strict (Save) the error reaches the caller, so the file is never
+        // rewritten with only the new entry.
         try { if (File.Exists(Path_)) return System.Text.Json.JsonSerializer.Deserialize<List<CoachTemplate>>(File.ReadAllText(Path_), Opt) ?? new(); }
-        catch { }
+        catch when (!strict) { }
         return new();
     }
 
     /// <summary>
-    /// Failures are swallowed, so a failed write leaves the previous file and the caller is not
-    /// told.
+    /// A failed write throws to the caller of Save, so it is never taken for a stored template.
     /// </summary>
     private static void SaveAll(List<CoachTemplate> all)
     {
-        try
-        {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_)!);
-            File.WriteAllText(Path_, System.Text.Json.JsonSerializer.Serialize(all, Opt));
-        }
-        catch { }
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_)!);
+        File.WriteAllText(Path_, System.Text.Json.JsonSerializer.Serialize(all, Opt));
     }
 
     /// <summary>Шаблоны для этой трассы и только той игры, что сейчас открыта.</summary>
@@ -59,11 +55,11 @@ public static class CoachTemplateStore
             string.Equals(t.Sim, SimContext.Current, StringComparison.OrdinalIgnoreCase)).ToList();
 
     /// <summary>То же имя для той же трассы и игры — перезапишет тот шаблон, а не
-    /// заведёт второй с тем же названием.</summary>
+    /// заведёт второй с тем же названием. Файл не прочитать или не записать — исключение.</summary>
     public static void Save(string track, string name, IEnumerable<CoachAnnotation> items)
     {
         // Read-modify-write of the whole file; two concurrent saves can lose one of them.
-        var all = LoadAll();
+        var all = LoadAll(strict: true);
         // Removes only same-name templates for this track in the current sim; other sims' entries
         // are written back untouched.
         all.RemoveAll(t => string.Equals(t.Track, track, StringComparison.OrdinalIgnoreCase)

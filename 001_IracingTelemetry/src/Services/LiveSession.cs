@@ -371,6 +371,7 @@ public sealed class LiveSession : IDisposable
         if (_delta.HasReference == false || lap.LapTime < _delta.ReferenceLapTime)
         {
             _delta.SetReference(NormalizedLap.FromLap(lap));
+            _bestLapText = LapData.FormatLapTime(lap.LapTime);
             _brakingReference = BrakingReference.Build(lap);
             PublishReferenceTrajectory(lap);
 

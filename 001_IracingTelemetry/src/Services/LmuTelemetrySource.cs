@@ -80,6 +80,8 @@ namespace IracingTelemetry.Services
                         if (scoring != null) ApplySessionInfo(scoring.Value);
                     }
                     var telNull = await reader.GetTelemetryAsync(ct);
+                    // A Stop during the read has already raised Disconnected; this frame is dropped.
+                    ct.ThrowIfCancellationRequested();
                     // Zero vehicles is treated like no game: while connected it raises
                     // Disconnected once, otherwise nothing happens.
                     if (telNull != null && telNull.Value.NumVehicles > 0)
@@ -359,10 +361,10 @@ namespace IracingTelemetry.Services
                 for (int i = 0; i < vn; i++)
                 {
                     var v = sc.Vehicles[i];
-                    // Only the player's own flag is read: 1 maps to Blue, 2 to Black.
+                    // Only the player's own flag is read: 6 maps to Blue, 2 to Black.
                     if (v.IsPlayer != 0 || v.ID == _playerId)
                     {
-                        if (v.Flag == 1) f |= RaceFlags.Blue;
+                        if (v.Flag == 6) f |= RaceFlags.Blue;
                         else if (v.Flag == 2) f |= RaceFlags.Black;
                         break;
                     }

@@ -100,6 +100,8 @@ public sealed class FlagBarWidget : WidgetWindow
                 _index = 0;
                 _textOff = _cycleAcc = 0;
                 InvalidateVisual();
+                // In edit mode an emptied flag set brings the demo flag back.
+                if (flags == 0 && _placeholder) ShowPlaceholder(true);
             }
             bool any = _active.Count > 0;
             // The timer runs only while something is shown, so an empty bar costs no redraws.

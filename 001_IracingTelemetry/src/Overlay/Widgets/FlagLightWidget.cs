@@ -32,8 +32,8 @@ public sealed class FlagLightWidget : WidgetWindow
     /// <summary>Applies all flags currently shown by iRacing.</summary>
     public void Update(RaceFlags flags)
     {
-        // The content is hidden whenever no flag is shown, so an idle lamp takes no space on
-        // screen.
+        // Outside edit mode the content is hidden whenever no flag is shown, so an idle lamp takes
+        // no space on screen; in edit mode the placeholder keeps it shown.
         bool on = _canvas.SetFlags(flags);
         SetContentVisible(on);
     }
@@ -56,6 +56,8 @@ public sealed class FlagLightWidget : WidgetWindow
         private static readonly Brush Housing = Frozen(Color.FromArgb(230, 14, 17, 22));
         private static readonly Brush HousingEdge = Frozen(Color.FromRgb(42, 48, 58));
 
+        private static readonly FlagInfo Placeholder = new(RaceFlags.Yellow, "ЖЁЛТЫЙ ФЛАГ", "F2C54E", true);
+
         private FlagInfo? _info;
         private bool _placeholder;
         private double _phase;
@@ -74,7 +76,8 @@ public sealed class FlagLightWidget : WidgetWindow
         /// <summary>Returns true while a flag is shown.</summary>
         public bool SetFlags(RaceFlags flags)
         {
-            var info = RaceFlagInfo.Top(flags);
+            // In edit mode the placeholder stands in while no real flag is shown.
+            var info = RaceFlagInfo.Top(flags) ?? (_placeholder ? Placeholder : null);
             // A redraw happens only when Top returns a different FlagInfo instance; an equal value
             // in a new instance still redraws.
             if (!ReferenceEquals(info, _info))
@@ -97,10 +100,10 @@ public sealed class FlagLightWidget : WidgetWindow
         {
             _placeholder = on;
             // The placeholder fills _info only when no real flag is set, and a later SetFlags call
-            // replaces it.
+            // replaces it with a real flag.
             if (on && _info is null)
             {
-                _info = new FlagInfo(RaceFlags.Yellow, "ЖЁЛТЫЙ ФЛАГ", "F2C54E", true);
+                _info = Placeholder;
                 _pulse.Start();
             }
             else if (!on && _flagsNone())

@@ -229,20 +229,23 @@ public sealed class LiveTrajectoryWidget : WidgetWindow
 
             // Эталон: все точки в окне; большие скачки между соседними
             // точками не рисуем.
-            var pts = new List<Point>();
+            var pts = new List<(double Along, Point P)>();
             for (int i = 0; i < _refPos.Length; i++)
             {
                 double along = Along(_refDist[i], me.D);
                 // Points are selected by lap distance, not by screen position, so the visible
                 // section follows the track.
                 if (along < -WindowM || along > WindowM) continue;
-                pts.Add(ToScreen(_refPos[i]));
+                pts.Add((along, ToScreen(_refPos[i])));
             }
+            // Ordered from behind to ahead, so near start/finish the end of the lap joins its
+            // start at the car instead of a chord across the window.
+            pts.Sort((a, b) => a.Along.CompareTo(b.Along));
             for (int i = 1; i < pts.Count; i++)
             {
                 // H is 300 px, which is about 222 m at this scale.
-                if ((pts[i] - pts[i - 1]).Length > H) continue;
-                dc.DrawLine(RefPen, pts[i - 1], pts[i]);
+                if ((pts[i].P - pts[i - 1].P).Length > H) continue;
+                dc.DrawLine(RefPen, pts[i - 1].P, pts[i].P);
             }
             // The own line is drawn whole because Push already trimmed it to the window.
             for (int i = 1; i < _mine.Count; i++)

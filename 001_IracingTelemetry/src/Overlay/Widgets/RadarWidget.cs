@@ -53,30 +53,25 @@ public sealed class RadarWidget : WidgetWindow
             cars.Add(new RadarCanvas.Blip { Meters = meters, Side = 0, Number = c.Driver.CarNumber });
         }
 
-        // The values 2, 4, 5 and 3, 4, 6 are the CarLeftRight codes this widget reads as a car on
-        // the left and on the right respectively.
-        bool hasLeft = grid.CarLeftRight is 2 or 4 or 5;
-        bool hasRight = grid.CarLeftRight is 3 or 4 or 6;
+        // CarLeftRight codes: 2 is a car on the left, 3 on the right, 4 one on each side, 5 two
+        // cars on the left, 6 two on the right.
+        int left = grid.CarLeftRight is 2 or 4 ? 1 : grid.CarLeftRight == 5 ? 2 : 0;
+        int right = grid.CarLeftRight is 3 or 4 ? 1 : grid.CarLeftRight == 6 ? 2 : 0;
 
-        // Only cars within AlongsideM can take a side, and the closest ones are assigned first.
+        // Only cars within AlongsideM can take a side, and the closest ones are assigned first,
+        // left before right.
         var nearby = cars.Where(b => Math.Abs(b.Meters) <= AlongsideM).OrderBy(b => Math.Abs(b.Meters)).ToList();
-        int assigned = 0;
         foreach (var n in nearby)
         {
-            if (hasLeft && assigned == 0)
+            if (left > 0)
             {
                 n.Side = -1;
-                assigned++;
+                left--;
             }
-            else if (hasRight)
+            else if (right > 0)
             {
                 n.Side = 1;
-                hasRight = false;
-            }
-            else if (hasLeft)
-            {
-                n.Side = -1;
-                hasLeft = false;
+                right--;
             }
         }
 

@@ -80,7 +80,9 @@ public sealed class StandingsWidget : GridTableWidget
         if (car.Lap != leader.Lap)
             return car.Lap > leader.Lap ? "—" : $"-{leader.Lap - car.Lap}L";
 
-        float deltaEst = car.EstTime - leader.EstTime;
+        // EstTime grows along the lap, so on the same lap the leader, further round, has the
+        // larger one.
+        float deltaEst = leader.EstTime - car.EstTime;
         return float.IsFinite(deltaEst) && deltaEst > 0 ? $"+{deltaEst:0.0}" : "—";
     }
 
