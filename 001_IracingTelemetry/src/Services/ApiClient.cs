@@ -31,6 +31,8 @@ public sealed class ApiClient
         Timeout = TimeSpan.FromSeconds(30),
     };
     private readonly AccountStore _account;
+    /// <summary>Один refresh за раз: refresh-токен одноразовый.</summary>
+    private readonly SemaphoreSlim _refreshLock = new(1, 1);
 
     public ApiClient(AccountStore account) => _account = account;
 
@@ -325,13 +327,14 @@ public sealed class ApiClient
         try
         {
             var req = build();
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _account.AccessToken);
+            var sent = _account.AccessToken;
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sent);
             var resp = await _http.SendAsync(req);
             // Only a 401 triggers a refresh, and only one retry follows; if the retry also returns
             // 401 it is handed back to the caller as is. A failed refresh that itself got a 401
             // has already cleared the stored session, so later calls go out without a usable
             // token.
-            if (resp.StatusCode == HttpStatusCode.Unauthorized && await RefreshAsync())
+            if (resp.StatusCode == HttpStatusCode.Unauthorized && await RefreshOnceAsync(sent))
             {
                 // A request message cannot be sent twice, so the factory builds a fresh one; that
                 // is why every caller passes a lambda instead of a ready request.
@@ -342,6 +345,17 @@ public sealed class ApiClient
             return resp;
         }
         catch (Exception ex) { Log.Error("Ошибка запроса к серверу", ex); return null; }
+    }
+
+    /// <summary>
+    /// Concurrent 401s refresh one at a time; a request whose token another refresh has already
+    /// replaced just retries with the new one instead of spending the rotated refresh token again.
+    /// </summary>
+    private async Task<bool> RefreshOnceAsync(string sentToken)
+    {
+        await _refreshLock.WaitAsync();
+        try { return _account.AccessToken != sentToken ? _account.HasSession : await RefreshAsync(); }
+        finally { _refreshLock.Release(); }
     }
 
     private static byte[] GzipLap(LapData lap)

@@ -19,6 +19,8 @@ public sealed class LapRecorder
     private readonly ITelemetrySource _telemetry;
     private readonly LapStore _store;
     private readonly List<TelemetrySample> _buffer = new(8192);
+    /// <summary>Stop и Disconnected приходят не из потока сэмплов; буфер и счётчик меняются под ним.</summary>
+    private readonly object _gate = new();
     private int _currentLapNumber = int.MinValue;
     private bool _pittedThisLap;
 
@@ -53,9 +55,12 @@ public sealed class LapRecorder
 
     private void Reset()
     {
-        _buffer.Clear();
-        _currentLapNumber = int.MinValue;
-        _pittedThisLap = false;
+        lock (_gate)
+        {
+            _buffer.Clear();
+            _currentLapNumber = int.MinValue;
+            _pittedThisLap = false;
+        }
     }
 
     /// <summary>
@@ -66,33 +71,36 @@ public sealed class LapRecorder
 
     private void OnSample(TelemetrySample sample)
     {
-        // int.MinValue means no lap counter has been seen yet. The first sample after start or
-        // disconnect opens a lap without finalizing anything, so the partial lap in progress is
-        // recorded from mid-track.
-        if (_currentLapNumber == int.MinValue)
+        lock (_gate)
         {
-            // Первый сэмпл только приходивших данных — счётчик до него неизвестен.
-            _currentLapNumber = sample.Lap;
-            _buffer.Clear();
-            _pittedThisLap = sample.OnPitRoad;
+            // int.MinValue means no lap counter has been seen yet. The first sample after start or
+            // disconnect opens a lap without finalizing anything, so the partial lap in progress is
+            // recorded from mid-track.
+            if (_currentLapNumber == int.MinValue)
+            {
+                // Первый сэмпл только приходивших данных — счётчик до него неизвестен.
+                _currentLapNumber = sample.Lap;
+                _buffer.Clear();
+                _pittedThisLap = sample.OnPitRoad;
+                _buffer.Add(sample);
+                return;
+            }
+
+            if (sample.Lap != _currentLapNumber)
+            {
+                // Lap time runs to the first sample of the next lap, not the last buffered one, so the
+                // gap between the final two samples is counted.
+                FinalizeLap(sample.SessionTime);
+                _currentLapNumber = sample.Lap;
+                _buffer.Clear();
+                // The pit flag is cleared before line 87 checks this sample, so a pit-road sample at
+                // the boundary marks the new lap, not the finished one.
+                _pittedThisLap = false;
+            }
+
+            if (sample.OnPitRoad) _pittedThisLap = true;
             _buffer.Add(sample);
-            return;
         }
-
-        if (sample.Lap != _currentLapNumber)
-        {
-            // Lap time runs to the first sample of the next lap, not the last buffered one, so the
-            // gap between the final two samples is counted.
-            FinalizeLap(sample.SessionTime);
-            _currentLapNumber = sample.Lap;
-            _buffer.Clear();
-            // The pit flag is cleared before line 87 checks this sample, so a pit-road sample at
-            // the boundary marks the new lap, not the finished one.
-            _pittedThisLap = false;
-        }
-
-        if (sample.OnPitRoad) _pittedThisLap = true;
-        _buffer.Add(sample);
     }
 
     private void FinalizeLap(double boundarySessionTime)
