@@ -55,11 +55,11 @@ public sealed class LiveSession : IDisposable
     // Эталон торможений идеального круга (текущий)
     private BrakingReference? _brakingReference;
 
-    // Тренерский эталон (этап 5.2): если задан — сравниваем и ведём на нём, а не на своём лучшем.
+    // Тренерский эталон: если задан — сравниваем и ведём на нём, а не на своём лучшем.
     private NormalizedLap? _coachTargetLap;
     private BrakingReference? _coachBraking;
 
-    // Тренерские вырезки (этап 5.5): подсказки в текущей точке трассы.
+    // Тренерские вырезки: подсказки в текущей точке трассы.
     private IReadOnlyList<CoachAnnotation>? _coachPlan;
 
     public LiveSession(ITelemetrySource telemetry, LapRecorder recorder, LapStore store,
