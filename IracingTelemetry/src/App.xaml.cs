@@ -177,7 +177,7 @@ namespace IracingTelemetry
             _streamServer = new StreamOverlayServer();
             // The sink is wired even when streaming is off. Push is then called on a server that
             // was never started.
-            _session.StreamSink = (s, coach) => _streamServer.Push(s, coach);
+            _session.StreamSink = (s, delta) => _streamServer.Push(s, delta);
             main.StreamServer = _streamServer;
             if (settings.StreamEnabled)
             {

@@ -113,7 +113,7 @@ public sealed class GarageViewModel : INotifyPropertyChanged
         if (trackDisplay != null) TrackName = trackDisplay;
         if (car != null) CarName = car;
         HasData = Stats.HasData;
-        N(nameof(NoData));
+        Notify(nameof(NoData));
         if (Stats.HasData)
         {
             BestLapText = LapData.FormatLapTime(Stats.BestLap);
@@ -147,7 +147,7 @@ public sealed class GarageViewModel : INotifyPropertyChanged
                                    nameof(MonthDeltaText), nameof(MonthDeltaBrush),
                                    nameof(CornerLosses), nameof(Sessions),
                                    nameof(TopLossInsight) })
-            N(k);
+            Notify(k);
     }
 
     private static List<CornerLossItem> BuildLossItems(IReadOnlyList<CornerLoss> losses)
@@ -215,12 +215,12 @@ public sealed class GarageViewModel : INotifyPropertyChanged
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
-    private void N([CallerMemberName] string? n = null)
+    private void Notify([CallerMemberName] string? n = null)
         => PropertyChanged?.Invoke(this, new(n));
     private void Set<T>(ref T field, T value, [CallerMemberName] string? n = null)
     {
         // Setting an equal value raises no PropertyChanged, which avoids needless rebinding.
         if (EqualityComparer<T>.Default.Equals(field, value)) return;
-        field = value; N(n);
+        field = value; Notify(n);
     }
 }

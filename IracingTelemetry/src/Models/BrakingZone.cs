@@ -31,7 +31,7 @@ public sealed class BrakingReference
 
     public static BrakingReference Build(LapData lap)
     {
-        var ref_ = NormalizedLap.FromLap(lap);
+        var reference = NormalizedLap.FromLap(lap);
 
         // estimate track length from the lap itself
         float len = 0;
@@ -47,22 +47,22 @@ public sealed class BrakingReference
         // shorter than six bins are dropped.
         while (i < NormalizedLap.BinCount)
         {
-            if (ref_.Brake[i] < BrakeThreshold) { i++; continue; }
+            if (reference.Brake[i] < BrakeThreshold) { i++; continue; }
 
             int start = i;
             float peak = 0;
             // A zone still braking at bin 999 is closed at 1.0 and is not joined to a zone
             // starting at bin 0.
-            while (i < NormalizedLap.BinCount && ref_.Brake[i] >= BrakeThreshold)
+            while (i < NormalizedLap.BinCount && reference.Brake[i] >= BrakeThreshold)
             {
-                peak = Math.Max(peak, ref_.Brake[i]);
+                peak = Math.Max(peak, reference.Brake[i]);
                 i++;
             }
             if (i - start >= MinZoneBins)
                 zones.Add(new BrakingZone(start / 1000f, i / 1000f, peak));
         }
 
-        return new BrakingReference(ref_, len, zones);
+        return new BrakingReference(reference, len, zones);
     }
 
     /// <summary>Required throttle/brake at this position from the reference lap.</summary>

@@ -14,12 +14,12 @@ namespace IracingTelemetry.Overlay;
 /// </summary>
 public sealed class ScreenFlagGlow : Window
 {
-    private const double Thickness_ = 36;
+    private const double EdgeThickness = 36;
 
-    private readonly Rectangle _top = new() { Height = Thickness_, VerticalAlignment = VerticalAlignment.Top };
-    private readonly Rectangle _bottom = new() { Height = Thickness_, VerticalAlignment = VerticalAlignment.Bottom };
-    private readonly Rectangle _left = new() { Width = Thickness_, HorizontalAlignment = HorizontalAlignment.Left };
-    private readonly Rectangle _right = new() { Width = Thickness_, HorizontalAlignment = HorizontalAlignment.Right };
+    private readonly Rectangle _top = new() { Height = EdgeThickness, VerticalAlignment = VerticalAlignment.Top };
+    private readonly Rectangle _bottom = new() { Height = EdgeThickness, VerticalAlignment = VerticalAlignment.Bottom };
+    private readonly Rectangle _left = new() { Width = EdgeThickness, HorizontalAlignment = HorizontalAlignment.Left };
+    private readonly Rectangle _right = new() { Width = EdgeThickness, HorizontalAlignment = HorizontalAlignment.Right };
 
     private bool _enabled = true;
     /// <summary>Флаг, которым светим сейчас; None — не светим.</summary>

@@ -24,7 +24,7 @@ public static class CoachTemplateStore
     /// <summary>
     /// A single file in My Documents holds templates for every track and sim.
     /// </summary>
-    private static string Path_ => System.IO.Path.Combine(
+    private static string FilePath => System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "IracingTelemetry", "coach-templates.json");
 
     private static readonly JsonSerializerOptions Opt = new() { WriteIndented = true };
@@ -34,7 +34,7 @@ public static class CoachTemplateStore
         // A missing file yields an empty list. An unreadable or malformed one does too for
         // listing, but with strict (Save) the error reaches the caller, so the file is never
         // rewritten with only the new entry.
-        try { if (File.Exists(Path_)) return System.Text.Json.JsonSerializer.Deserialize<List<CoachTemplate>>(File.ReadAllText(Path_), Opt) ?? new(); }
+        try { if (File.Exists(FilePath)) return System.Text.Json.JsonSerializer.Deserialize<List<CoachTemplate>>(File.ReadAllText(FilePath), Opt) ?? new(); }
         catch when (!strict) { }
         return new();
     }
@@ -44,8 +44,8 @@ public static class CoachTemplateStore
     /// </summary>
     private static void SaveAll(List<CoachTemplate> all)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_)!);
-        File.WriteAllText(Path_, System.Text.Json.JsonSerializer.Serialize(all, Opt));
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
+        File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(all, Opt));
     }
 
     /// <summary>Шаблоны для этой трассы и только той игры, что сейчас открыта.</summary>

@@ -90,23 +90,23 @@ public sealed class GarageStats
         if (valid.Count == 0) return new GarageStats { HasData = false, LapCount = laps.Count };
 
         var best = valid.Min(l => l.LapTime);
-        // normalized keeps the order of valid, so row i of LapSegment belongs to valid[i].
+        // normalized keeps the order of valid, so row i of lapSegment belongs to valid[i].
         var normalized = valid.Select(NormalizedLap.FromLap).ToList();
 
         var samplesPerSegment = 50;
 
         // per lap x segment duration in seconds
-        var LapSegment = new double[normalized.Count][];
+        var lapSegment = new double[normalized.Count][];
         for (var i = 0; i < normalized.Count; i++)
         {
-            LapSegment[i] = new double[SegmentCount];
+            lapSegment[i] = new double[SegmentCount];
             for (var s = 0; s < SegmentCount; s++)
             {
                 var from = s * samplesPerSegment;
                 // The last segment ends at index 999 rather than at (s + 1) * 50, so with 20
                 // segments the spans are 0–50, 50–100, …, 950–999.
                 var to = s == SegmentCount - 1 ? 999 : (s + 1) * samplesPerSegment;
-                LapSegment[i][s] = normalized[i].TimeAtPct[to] - normalized[i].TimeAtPct[from];
+                lapSegment[i][s] = normalized[i].TimeAtPct[to] - normalized[i].TimeAtPct[from];
             }
         }
 
@@ -116,7 +116,7 @@ public sealed class GarageStats
         {
             var m = double.MaxValue;
             for (var i = 0; i < normalized.Count; i++)
-                if (LapSegment[i][s] > 0.01 && LapSegment[i][s] < m) m = LapSegment[i][s];
+                if (lapSegment[i][s] > 0.01 && lapSegment[i][s] < m) m = lapSegment[i][s];
             theoSeg[s] = m == double.MaxValue ? 0.0 : m;
         }
         var theoretical = theoSeg.Sum();
@@ -126,7 +126,7 @@ public sealed class GarageStats
         var losses = new List<CornerLoss>();
         for (var s = 0; s < SegmentCount; s++)
         {
-            var loss = LapSegment[bestIdx][s] - theoSeg[s];
+            var loss = lapSegment[bestIdx][s] - theoSeg[s];
             // Segments where the best lap is within 0.001s of the best segment are not listed as
             // losses.
             if (loss > 0.001)

@@ -81,8 +81,8 @@ public static class GridCollector
 
         // Self is looked up in the built list rather than reused, so a player flagged as pace car
         // is excluded and yields null.
-        var self2 = cars.FirstOrDefault(c => c.Driver.CarIdx == playerCarIdx);
-        if (self2 is null) return null;
+        var selfCar = cars.FirstOrDefault(c => c.Driver.CarIdx == playerCarIdx);
+        if (selfCar is null) return null;
 
         // Estimated lap time for proximity maths — self's, so every gap is to "your" lap.
         // Fall back to the biggest known value so a missing estimate doesn't break the wrap.
@@ -92,7 +92,7 @@ public static class GridCollector
 
         foreach (var c in cars)
         {
-            double gap = c.EstTime - self2.EstTime;
+            double gap = c.EstTime - selfCar.EstTime;
             // The lap > 1 guard also keeps the while loops from spinning forever on a zero lap.
             if (lap > 1)
             {
@@ -117,7 +117,7 @@ public static class GridCollector
         {
             Relative = relative,
             Standings = standings,
-            Self = self2,
+            Self = selfCar,
             Multiclass = distinctClasses > 1,
             CarLeftRight = HasKey(d, "CarLeftRight") ? d.GetInt("CarLeftRight", 0) : 0
         };

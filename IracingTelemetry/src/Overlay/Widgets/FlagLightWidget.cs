@@ -106,12 +106,12 @@ public sealed class FlagLightWidget : WidgetWindow
                 _info = Placeholder;
                 _pulse.Start();
             }
-            else if (!on && _flagsNone())
+            else if (!on && NoFlag())
                 _pulse.Stop();
             InvalidateVisual();
         }
 
-        private bool _flagsNone() => _info is null;
+        private bool NoFlag() => _info is null;
 
         protected override void OnRender(DrawingContext dc)
         {
@@ -138,20 +138,20 @@ public sealed class FlagLightWidget : WidgetWindow
                 {
                     var c = new Point(Pad + pitch * (col + 0.5), Pad + pitch * (row + 0.5));
                     Color colour;
-                    bool festive;
+                    bool ledLit;
                     if (checkered)
                     {
                         // For the chequered flag the squares where row + col is even are lit white
                         // and the others dark, 13 lit and 12 dark on the 5×5 grid.
-                        festive = (row + col) % 2 == 0;
-                        colour = festive ? Color.FromRgb(238, 238, 238) : Color.FromRgb(20, 20, 20);
+                        ledLit = (row + col) % 2 == 0;
+                        colour = ledLit ? Color.FromRgb(238, 238, 238) : Color.FromRgb(20, 20, 20);
                     }
                     else
                     {
-                        festive = true; // every LED of the housing lights up
+                        ledLit = true; // every LED of the housing lights up
                         colour = lit;
                     }
-                    DrawLed(dc, c, r, colour, festive ? pulse : 0);
+                    DrawLed(dc, c, r, colour, ledLit ? pulse : 0);
                 }
             }
         }

@@ -232,16 +232,16 @@ public abstract class GridTableWidget : WidgetWindow
             {
                 Width = c < 0 ? new GridLength(1, GridUnitType.Star) : new GridLength(c),
             });
-        ku("DRIVER", 3, TextAlignment.Left);
-        ku("LAP", 4, TextAlignment.Right);
-        ku("LAST", 5, TextAlignment.Right);
-        ku("BEST", 6, TextAlignment.Right);
-        ku("OPTIMAL", 7, TextAlignment.Right);
-        ku("LIC", 8, TextAlignment.Right);
-        ku("GAP", 9, TextAlignment.Right);
+        AddHeader("DRIVER", 3, TextAlignment.Left);
+        AddHeader("LAP", 4, TextAlignment.Right);
+        AddHeader("LAST", 5, TextAlignment.Right);
+        AddHeader("BEST", 6, TextAlignment.Right);
+        AddHeader("OPTIMAL", 7, TextAlignment.Right);
+        AddHeader("LIC", 8, TextAlignment.Right);
+        AddHeader("GAP", 9, TextAlignment.Right);
         return grid;
 
-        void ku(string text, int column, TextAlignment alignment = TextAlignment.Right)
+        void AddHeader(string text, int column, TextAlignment alignment = TextAlignment.Right)
         {
             var t = new TextBlock
             {

@@ -53,8 +53,8 @@ public partial class SteeringWheelWidget : WidgetWindow
 
         // Compares magnitudes only, in radians: the stripe turns orange when the driver steers
         // more than 0.16 rad (about 9°) beyond the reference, whatever the direction.
-        float overDeg = Math.Abs(sample.SteeringAngle) - Math.Abs(refAngle);
-        TopStripe.Fill = overDeg > OverSteerThreshold ? StripeOver : StripeNormal;
+        float overRad = Math.Abs(sample.SteeringAngle) - Math.Abs(refAngle);
+        TopStripe.Fill = overRad > OverSteerThreshold ? StripeOver : StripeNormal;
     }
 
     protected override void OnEditModeChanged(bool edit)
