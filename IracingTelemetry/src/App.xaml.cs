@@ -203,9 +203,8 @@ namespace IracingTelemetry
 
         private void OnLapUpload(LapData lap)
         {
-            var api = _api;
             // Laps finished while not signed in are dropped, not queued.
-            if (api == null || !api.IsSignedIn) return;
+            if (_api == null || !_api.IsSignedIn) return;
             if (!lap.IsValid || !lap.CoversFullLap) return; // только зачётные полные круги
             // Fire-and-forget upload. Any exception it throws surfaces later through the
             // unobserved-task handler rather than here.

@@ -197,7 +197,7 @@ public partial class CoachWindow : Window
                 // Newest lap goes first and the list keeps at most 30 rows; the plain List gives
                 // no change notifications, so the view is refreshed by hand.
                 if (_laps.Count > 30) _laps.RemoveAt(_laps.Count - 1);
-                ((System.Windows.Data.CollectionView)LapsList.Items).Refresh();
+                LapsList.Items.Refresh();
                 LapsEmpty.Visibility = Visibility.Collapsed;
                 // A best of zero or below means no best yet, so the first valid lap always becomes
                 // the best.

@@ -137,10 +137,9 @@ public sealed class CoachLiveMap : FrameworkElement
             // instead of a long straight spike.
             if (dt is > 0 and < 0.5)
             {
-                double ax = vx, ay = vy;
                 _p += new Vec2(
-                    (ax * Math.Cos(yaw) - ay * Math.Sin(yaw)) * dt,
-                    (ax * Math.Sin(yaw) + ay * Math.Cos(yaw)) * dt);
+                    (vx * Math.Cos(yaw) - vy * Math.Sin(yaw)) * dt,
+                    (vx * Math.Sin(yaw) + vy * Math.Cos(yaw)) * dt);
             }
         }
         _lastTs = ts;

@@ -160,14 +160,13 @@ public sealed class GarageViewModel : INotifyPropertyChanged
             double frac = l.MaxLoss > 0 ? l.LossSeconds / l.MaxLoss : 0;
             // Above 2/3 of the max the bar is red, above 1/3 orange, otherwise yellow.
             var c = frac > 0.66 ? Brake : frac > 0.33 ? Excess : Slower;
-            var vb = frac > 0.66 ? Brake : frac > 0.33 ? Excess : Slower;
             list.Add(new CornerLossItem
             {
                 Label = l.Label,
                 ValueText = $"+{l.LossSeconds:0.000}",
                 BarFraction = frac,
                 BarBrush = c,
-                ValueBrush = vb,
+                ValueBrush = c,
             });
         }
         return list;

@@ -45,7 +45,7 @@ public static class CoachPlanReference
             });
             // Time per step is step length over speed, with a 6 floor guarding against slow steps;
             // e.g. 5000/800=6.25 m at 73 gives about 0.086 s.
-            t += (trackLen / (float)N) / Math.Max(6f, speed);
+            t += (trackLen / N) / Math.Max(6f, speed);
         }
 
         var lap = new LapData { Track = track, Car = car, LapTime = t, IsValid = true, Samples = samples };

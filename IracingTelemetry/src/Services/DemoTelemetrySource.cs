@@ -108,7 +108,6 @@ public sealed class DemoTelemetrySource
     private static LapData BuildReferenceLap()
     {
         var lap = new LapData { Track = "demo", TrackDisplayName = "Демо-трасса", Car = "demo-car", LapTime = 90, IsValid = true };
-        float totalDist = TrackLength;
         for (int i = 0; i < NormalizedLap.BinCount; i++)
         {
             // Dividing by BinCount rather than BinCount−1 keeps pct below 1.
@@ -126,7 +125,7 @@ public sealed class DemoTelemetrySource
                 SessionTime = i * (90.0 / NormalizedLap.BinCount),
                 Lap = 1,
                 LapDistPct = pct,
-                LapDist = pct * totalDist,
+                LapDist = pct * TrackLength,
                 LapCurrentLapTime = i * (90f / NormalizedLap.BinCount),
                 Speed = SpeedAt(pct),
                 Throttle = brk > 0.05f ? 0 : 1,

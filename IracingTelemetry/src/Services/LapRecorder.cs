@@ -110,7 +110,6 @@ public sealed class LapRecorder
         if (_buffer.Count < 10) return;
 
         var first = _buffer[0];
-        var last = _buffer[^1];
         double sessionLapTime = boundarySessionTime - first.SessionTime;
 
         var lap = new LapData

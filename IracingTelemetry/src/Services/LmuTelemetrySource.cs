@@ -206,7 +206,7 @@ namespace IracingTelemetry.Services
             }
             // If the player ID is unknown or not found, the first vehicle is used as a fallback,
             // so samples may belong to another car.
-            return count > 0 ? tel.Vehicles[0] : (VehicleTelemetry?)null;
+            return count > 0 ? tel.Vehicles[0] : null;
         }
 
         // ---------- телеметрия ----------

@@ -46,8 +46,7 @@ public partial class BrakeCoachWidget : WidgetWindow
         // yet, so the previous widths are kept.
         double w = Gauge.ActualWidth;
         if (w < 1) return;
-        double dw = w;
-        UnderBar.Width = OverBar.Width = NeedBar.Width = TargetTick.Width = GhostTick.Width = dw;
+        UnderBar.Width = OverBar.Width = NeedBar.Width = TargetTick.Width = GhostTick.Width = w;
     }
 
     protected override Point DefaultPosition => new(60, 320);

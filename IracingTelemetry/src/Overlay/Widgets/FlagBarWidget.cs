@@ -175,11 +175,10 @@ public sealed class FlagBarWidget : WidgetWindow
             }
 
             // Бесконечная лента: текст повторяется по всей ширине полосы.
-            double y = cy;
             // The start offset lies in (-tw, 0], so copies placed every tw cover the whole width
             // with no gap while scrolling.
             double x = -(_textOff % tw);
-            while (x < W) { dc.DrawText(ft, new Point(x, y)); x += tw; }
+            while (x < W) { dc.DrawText(ft, new Point(x, cy)); x += tw; }
 
             // Тонкая тёмная рамка по контуру.
             dc.DrawRoundedRectangle(null, new Pen(new SolidColorBrush(Color.FromArgb(0x55, 0, 0, 0)), 1),
