@@ -59,7 +59,7 @@ public sealed class BrakingReference
                 i++;
             }
             if (i - start >= MinZoneBins)
-                zones.Add(new BrakingZone(start / 1000f, i / 1000f, peak));
+                zones.Add(new BrakingZone(start / (float)NormalizedLap.BinCount, i / (float)NormalizedLap.BinCount, peak));
         }
 
         return new BrakingReference(reference, len, zones);

@@ -34,7 +34,7 @@ public sealed class NormalizedLap
         int i = 0;
         for (int bin = 0; bin < BinCount; bin++)
         {
-            float target = bin / 1000f;
+            float target = bin / (float)BinCount;
             while (i < src.Count - 2 && src[i + 1].LapDistPct < target) i++;
 
             var s0 = src[i];

@@ -68,8 +68,8 @@ public sealed class DeltaCalculator
             int i1 = s == segmentCount - 1 ? NormalizedLap.BinCount - 1 : (s + 1) * binsPerSeg;
             double lapSegTime = lap.TimeAtPct[i1] - lap.TimeAtPct[i0];
             double refSegTime = reference.TimeAtPct[i1] - reference.TimeAtPct[i0];
-            // Dividing by 1000 turns bin indices into lap fractions, assuming BinCount is 1000.
-            list.Add(new SegmentDelta(s, i0 / 1000f, i1 / 1000f, lapSegTime - refSegTime));
+            // Dividing by BinCount turns bin indices into lap fractions.
+            list.Add(new SegmentDelta(s, i0 / (float)NormalizedLap.BinCount, i1 / (float)NormalizedLap.BinCount, lapSegTime - refSegTime));
         }
         // Sorted worst loss first, so the index field is the only way back to track order.
         return list.OrderByDescending(s => s.DeltaSeconds).ToList();

@@ -113,7 +113,7 @@ public static class DemoLaps
         var cumTime = new double[21];
         for (int s = 0; s < 20; s++) cumTime[s + 1] = cumTime[s] + segTime[s];
         // Cosine of the reference latitude in radians scales metres to degrees of longitude.
-        double cosLat = Math.Cos(0.88029171482838);
+        double cosLat = Math.Cos(Lat0 * Math.PI / 180.0);
 
         var samples = new List<TelemetrySample>(400);
         for (int seg = 0; seg < 20; seg++)

@@ -12,7 +12,7 @@ namespace IracingTelemetry.Overlay.Widgets;
 /// несколько флагов сменяются по кругу каждые 3.5 с. Финиш — шахматка. Без флагов полоса скрыта.</summary>
 public sealed class FlagBarWidget : WidgetWindow
 {
-    protected override Size NaturalSizeHint => new(460, 40);
+    protected override Size NaturalSizeHint => new(FlagCanvas.W, FlagCanvas.H);
     protected override WidgetResizeMode ResizeBehavior => WidgetResizeMode.Fluid;
     protected override Point DefaultPosition => new(40, 470);
 

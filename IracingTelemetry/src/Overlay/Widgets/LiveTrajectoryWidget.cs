@@ -14,7 +14,7 @@ namespace IracingTelemetry.Overlay.Widgets;
 /// </summary>
 public sealed class LiveTrajectoryWidget : WidgetWindow
 {
-    protected override Size NaturalSizeHint => new(260, 300);
+    protected override Size NaturalSizeHint => new(TrajectoryCanvas.W, TrajectoryCanvas.H);
     protected override WidgetResizeMode ResizeBehavior => WidgetResizeMode.Uniform;
     protected override Point DefaultPosition => new(40, 300);
 
