@@ -75,7 +75,7 @@ public sealed class ApiClient
             // The access token must be set before MeAsync, which authenticates with it.
             _account.AccessToken = t.accessToken;
             // The email is saved in normalized form first so the account stays usable even if /me
-            // fails; line 69 overwrites it with the server's values when /me succeeds.
+            // fails; the second Save overwrites it with the server's values when /me succeeds.
             _account.Save(t.refreshToken, email.Trim().ToLowerInvariant(), "");
             var me = await MeAsync();
             if (me is not null) _account.Save(t.refreshToken, me.email, me.displayName);

@@ -93,8 +93,8 @@ public sealed class LapRecorder
                 FinalizeLap(sample.SessionTime);
                 _currentLapNumber = sample.Lap;
                 _buffer.Clear();
-                // The pit flag is cleared before line 87 checks this sample, so a pit-road sample at
-                // the boundary marks the new lap, not the finished one.
+                // The pit flag is cleared before the OnPitRoad check below sees this sample, so a
+                // pit-road sample at the boundary marks the new lap, not the finished one.
                 _pittedThisLap = false;
             }
 
